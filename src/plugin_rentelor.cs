@@ -89,8 +89,7 @@ namespace plugins
 
         public static string EditaCnpj(string buf)
         {
-            // Hyphens are not removed, so a CNPJ written with "-" stays longer than 14 characters.
-            buf = buf.Replace("/", "").Replace(".", "");
+            buf = buf.Replace("-", "").Replace("/", "").Replace(".", "");
 
             string prefixo = "00000000000000";
             if (buf.Length < 14)
@@ -212,8 +211,8 @@ namespace plugins
 
 
             // Each RPS is written as one type-2 line, then its type-3 item lines, then one type-4
-            // customer line. The ListaRps, ComplementoRps and ComplementoServicos arrays are all
-            // read at index i, so they must be aligned and at least as long as ListaRps.
+            // customer line. ListaRps and ComplementoRps are read at index i, so they must be
+            // aligned. ComplementoServicos need not be: Registro3 finds the items by RPS number.
             for (int i = 0; i < envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length; i++)
             {
                 Tomador dadosTomador = new Tomador();
@@ -226,18 +225,17 @@ namespace plugins
                 int municipioServico = infDeclaracao.Servico.CodigoMunicipio;
 
                 // The service municipality is compared with the provider's: 1 and 2 mean local, 3
-                // and 4 mean elsewhere, and 2 and 4 mean withheld. The withheld flag is read from
-                // ComplementoServicos[i], but the ISS value below checks the declaration's own
-                // IssRetido.
+                // and 4 mean elsewhere, and 2 and 4 mean withheld. The withheld flag is the
+                // declaration's own IssRetido, as for the ISS value below.
                 if (municipiodoPrestador != municipioServico)
                 {
-                    if (envio.ComplementoServicos[i].Servico.IssRetido == 1)
+                    if (infDeclaracao.Servico.IssRetido == 1)
                     {   //imposto retido fora
                         tipoTributacao = "4";
                     } else tipoTributacao = "3"; //imposto sem retenção fora
                 } else
                 {
-                    if (envio.ComplementoServicos[i].Servico.IssRetido == 1)
+                    if (infDeclaracao.Servico.IssRetido == 1)
                     {   //imposto retido
                         tipoTributacao = "2";
                     } else tipoTributacao = "1"; //imposto sem retenção
@@ -433,10 +431,9 @@ namespace plugins
 
             Log.WriteLine("plugin_rentelor BeltaroEnviarLoteRps "+VERSAO);
 
-            String arquivoSaida = url + @"\" + (envio.Arquivo.Trim());
-            // ".txt" is appended only when the name has no dot. A dot anywhere in the path,
-            // including in the folder, also suppresses it.
-            if (!arquivoSaida.Contains("."))
+            String arquivoSaida = Path.Combine(url, envio.Arquivo.Trim());
+            // ".txt" is appended only when the file name has no extension.
+            if (!Path.HasExtension(arquivoSaida))
                 arquivoSaida = arquivoSaida + ".txt";
 
             // The StreamWriter overwrites any existing file. If a record throws, Close is never
