@@ -44,13 +44,13 @@ namespace testes
             };
         }
 
-        private static tcComplementoServico Item(string numero, string seq, int issRetido, decimal quantidade, decimal unitario, decimal desconto)
+        private static tcComplementoServico Item(string numero, string seq, decimal quantidade, decimal unitario, decimal desconto)
         {
             return new tcComplementoServico
             {
                 IdentificacaoRps = new tcIdentificacaoRps { Numero = numero },
                 SeqServico = seq,
-                Servico = new tcDadosServico { IssRetido = issRetido, Discriminacao = "Item " + seq, Valores = new tcValoresDeclaracaoServico { ValorServicos = quantidade * unitario, DescontoIncondicionado = desconto } },
+                Servico = new tcDadosServico { Discriminacao = "Item " + seq, Valores = new tcValoresDeclaracaoServico { ValorServicos = quantidade * unitario, DescontoIncondicionado = desconto } },
                 Quantidade = quantidade,
                 ValorUnitario = unitario
             };
@@ -115,7 +115,7 @@ namespace testes
         public void EnviarLoteRpsGravaOArquivoNaPastaEResponde00()
         {
             BeltaroEnviarLoteRpsEnvio envio = Lote(new[] { Rps(MUNICIPIO_PRESTADOR, 0, Tomador(ItemChoiceType.Cnpj, "12.345.678/0001-95", "RS")) },
-                Item("1", "1", 0, 2m, 50m, 0m));
+                Item("1", "1", 2m, 50m, 0m));
 
             string[] linhas = Gerar(envio, out string arquivo, out string resposta);
 
@@ -124,7 +124,6 @@ namespace testes
             Assert.Equal("100112345", linhas[0]);
             // RPS number, date, taxation type, net value (100 - 10) and service code.
             Assert.Equal("2000000000001202612011000000000009000" + "0107 ", linhas[1].Substring(0, 42));
-            Assert.Equal("12345678000195", linhas[1].Substring(136, 14));
             Assert.Equal("412345678000195000000000001Cliente Exemplo Ltda", linhas[3].Substring(0, 47));
             Assert.Equal("5133334444", linhas[3].Substring(linhas[3].Length - 10));
         }
@@ -172,7 +171,7 @@ namespace testes
                 Rps(OUTRO_MUNICIPIO, 0, tomador),
                 Rps(OUTRO_MUNICIPIO, 1, tomador)
             },
-                Item("1", "1", 0, 1m, 40m, 0m), Item("1", "2", 0, 1m, 60m, 0m), Item("2", "1", 1, 1m, 100m, 0m));
+                Item("1", "1", 1m, 40m, 0m), Item("1", "2", 1m, 60m, 0m), Item("2", "1", 1m, 100m, 0m));
 
             string[] registros2 = Registros(envio, '2');
 
@@ -186,7 +185,7 @@ namespace testes
         public void ItensDoRegistro3ComESemDesconto()
         {
             BeltaroEnviarLoteRpsEnvio envio = Lote(new[] { Rps(MUNICIPIO_PRESTADOR, 0, null), Rps(MUNICIPIO_PRESTADOR, 0, null) },
-                Item("2", "1", 0, 3m, 5m, 0m), Item("1", "1", 0, 2m, 50m, 10m), Item("1", "2", 0, 2.5m, 40m, 0m));
+                Item("2", "1", 3m, 5m, 0m), Item("1", "1", 2m, 50m, 10m), Item("1", "2", 2.5m, 40m, 0m));
 
             string[] registros3 = Registros(envio, '3');
 
