@@ -105,9 +105,7 @@ namespace plugins
             if (buf.Length < 11)
                 buf = prefixo.Substring(0, 11 - buf.Length) + buf;
 
-            // At this point buf is already 11 or more characters. A length of exactly 11 adds an
-            // empty prefix. A longer value makes Substring get a negative length and throw.
-            return buf = prefixo.Substring(0, 11 - buf.Length) + buf;
+            return buf;
         }
 
         public string EditaTelefone(string buf)
@@ -281,8 +279,8 @@ namespace plugins
                 if ((tipoTributacao.Equals("3")) || (tipoTributacao.Equals("4")))             
                     aliquotaISS = valor(XCALC.Aliquota, "aliquota");
 
-                // If there is no item code, codigoServico keeps the value from the previous RPS in
-                // the batch, because it is declared outside the loop.
+                // If there is no item code, the service code is left blank.
+                codigoServico = "";
                 if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico != null)
                 {
                     codigoServico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.ItemListaServico;
@@ -319,9 +317,9 @@ namespace plugins
                     dadosTomador.municipio = envio.ComplementoRps[i].NomeMunicipioTomador;
                     dadosTomador.uf = infDeclaracao.Tomador.Endereco.Uf;
                     dadosTomador.cep = infDeclaracao.Tomador.Endereco.Cep;
-                    dadosTomador.email = infDeclaracao.Tomador.Contato.Email;
+                    dadosTomador.email = infDeclaracao.Tomador.Contato?.Email;
                     dadosTomador.bairro = infDeclaracao.Tomador.Endereco.Bairro;
-                    if (infDeclaracao.Tomador.Contato.Telefone != null)
+                    if (infDeclaracao.Tomador.Contato?.Telefone != null)
                         dadosTomador.telefone = EditaTelefone(infDeclaracao.Tomador.Contato.Telefone);
                 }
 
@@ -363,10 +361,10 @@ namespace plugins
             {
 
 
-                // The loop is a scan for items numbered 1, 2, 3 and so on, taken in array order.
-                // An item whose SeqServico comes after a higher sequence in the array, or that
-                // skips a number, is never written. The scan stops once sequencia passes 10, so at
-                // most 10 items are written.
+                // The loop is a scan for items numbered 1, 2, 3 and so on. After each item found
+                // the scan starts over, so the array's order does not matter. An item that skips a
+                // number is never written. The scan stops once sequencia passes 10, so at most 10
+                // items are written.
                 xquantidade = 0;
 
                 int sequencia = 1;
@@ -400,6 +398,7 @@ namespace plugins
                                 + num(varservico, 15)
                                 + num(varvalorTotalServico, 15));
                         xquantidade++;
+                        k = -1;
                     }
                 }
             }
@@ -436,9 +435,9 @@ namespace plugins
             if (!Path.HasExtension(arquivoSaida))
                 arquivoSaida = arquivoSaida + ".txt";
 
-            // The StreamWriter overwrites any existing file. If a record throws, Close is never
-            // reached and the file stays open and partly written.
-            StreamWriter txt = new StreamWriter(arquivoSaida);
+            // The StreamWriter overwrites any existing file. If a record throws, the file is still
+            // closed, partly written, and the exception goes to the host.
+            using StreamWriter txt = new StreamWriter(arquivoSaida);
 
             Registro1(txt, envio.ComplementoLote.DadosPrestador.IdentificacaoPrestador.InscricaoMunicipal);
 

@@ -199,25 +199,30 @@ namespace testes
         }
 
         [Fact]
-        public void TomadorAusenteNoExteriorComCnpjOuCpf()
+        public void TomadorAusenteNoExteriorComCnpjOuCpfOuSemContato()
         {
+            tcDadosTomador semContato = Tomador(ItemChoiceType.Cpf, "123.456.789-09", "RS");
+            semContato.Contato = null;
             BeltaroEnviarLoteRpsEnvio envio = Lote(new[]
             {
                 Rps(MUNICIPIO_PRESTADOR, 0, null),
                 Rps(MUNICIPIO_PRESTADOR, 0, Tomador(ItemChoiceType.Cnpj, "00.000.000/0001-00", "EX")),
                 Rps(MUNICIPIO_PRESTADOR, 0, Tomador(ItemChoiceType.Cnpj, "12.345.678/0001-95", "RS")),
-                Rps(MUNICIPIO_PRESTADOR, 0, Tomador(ItemChoiceType.Cpf, "123.456.789-09", "RS"))
+                Rps(MUNICIPIO_PRESTADOR, 0, Tomador(ItemChoiceType.Cpf, "123.456.789-09", "RS")),
+                Rps(MUNICIPIO_PRESTADOR, 0, semContato)
             });
 
             string[] linhas = Gerar(envio, out _, out _);
             string[] registros2 = linhas.Where(linha => linha[0] == '2').ToArray();
             string[] registros4 = linhas.Where(linha => linha[0] == '4').ToArray();
 
-            string[] documentos = { "              ", "EXTERIOR      ", "12345678000195", "12345678909   " };
+            string[] documentos = { "              ", "EXTERIOR      ", "12345678000195", "12345678909   ", "12345678909   " };
             Assert.Equal(documentos, registros2.Select(linha => linha.Substring(136, 14)));
             Assert.Equal(documentos, registros4.Select(linha => linha.Substring(1, 14)));
             Assert.Equal("4" + new string(' ', 14) + "000000000001" + new string(' ', 312), registros4[0]);
             Assert.Equal("4EXTERIOR      000000000002Cliente Exemplo Ltda", registros4[1].Substring(0, 47));
+            // With no contact, the email and phone are blank.
+            Assert.Equal(new string(' ', 50) + "Centro" + new string(' ', 54), registros4[4].Substring(registros4[4].Length - 110));
         }
     }
 }
