@@ -173,8 +173,7 @@ namespace plugins
             String tipoRegistro = "1";
             String versaoLayout = "001";
 
-            String ibge = inscricaoMunicipal;
-            txt.WriteLine(tipoRegistro + versaoLayout + ibge);
+            txt.WriteLine(tipoRegistro + versaoLayout + inscricaoMunicipal);
 
         }
 
@@ -198,8 +197,7 @@ namespace plugins
             String valorInss = "000";
             String iss = "";
             String observacao = "";
-            Decimal DErro = 0.00m;
-            String varvalorDeducao = valor(DErro, "valor");
+            String varvalorDeducao = valor(0.00m, "valor");
             String sit = "001";
             String varobraConstrucaoCodigo = alfa("", 14);
             String varcodigoTributacaoMunicipio = "";
@@ -239,10 +237,8 @@ namespace plugins
                     } else tipoTributacao = "1"; //imposto sem retenção
                 }
                 //*** data ***/
-                DateTime xdata = infDeclaracao.Rps.DataEmissao;
                 // Only the date part is written, as yyyyMMdd.
-                xdata = xdata.Date;
-                data = xdata.ToString("yyyyMMdd");
+                data = infDeclaracao.Rps.DataEmissao.ToString("yyyyMMdd");
 
                 tcValoresDeclaracaoServico XCALC = infDeclaracao.Servico.Valores;
                 decimal XValorRps = XCALC.ValorServicos - XCALC.DescontoIncondicionado;
@@ -347,7 +343,6 @@ namespace plugins
             Log.WriteLine("plugin_rentelor Registro3 "+VERSAO);
 
             String tipoRegistro = "3";
-            String varreferencia = referencia;
             String varquantidade = "";
             String varunidadeMedida = "UN";
             String varnomeSerServico = "";
@@ -393,7 +388,7 @@ namespace plugins
                         varnomeSerServico = envio.ComplementoServicos[k].Servico.Discriminacao;
 
 
-                        txt.WriteLine(tipoRegistro + num(varreferencia, 12)
+                        txt.WriteLine(tipoRegistro + num(referencia, 12)
                                 + num(varquantidade, 15) + alfa(varunidadeMedida, 5) + alfa(varnomeSerServico, 255)
                                 + num(varservico, 15)
                                 + num(varvalorTotalServico, 15));
