@@ -65,25 +65,25 @@ namespace plugins
         /// </summary>
         private string valor(decimal valor, string tipo)
         {
-            String a = "000.00";
+            String formatado = "000.00";
             // An unknown tipo returns "00000", which is the "000.00" default with the separator
             // removed.
             if (tipo.Equals("valor"))
-                a = valor.ToString("0000000000000.00");
+                formatado = valor.ToString("0000000000000.00");
             else
             {
                 if (tipo.Equals("aliquota"))
-                    a = valor.ToString("00.00");
+                    formatado = valor.ToString("00.00");
                 else
                     if (tipo.Equals("4CasasDecimais"))
-                    a = valor.ToString("00000000000.0000");
+                    formatado = valor.ToString("00000000000.0000");
             }
 
             // The "valor" format has two decimals, so the written field is the amount in cents
             // with the separator removed. For example, 12.5 becomes "000000000000012.50" and then
             // "00000000000001250". Both '.' and ',' are removed, so the result does not depend on
             // the culture's decimal separator.
-            return a.Replace(".", "").Replace(",", "");
+            return formatado.Replace(".", "").Replace(",", "");
         }
 
 
@@ -201,7 +201,7 @@ namespace plugins
             String sit = "001";
             String varobraConstrucaoCodigo = alfa("", 14);
             String varcodigoTributacaoMunicipio = "";
-            String varvarvalorReducao = "00001";
+            String varvalorReducao = "00001";
             String alvara = "1";
             String valorParcial = "1";
 
@@ -240,12 +240,12 @@ namespace plugins
                 // Only the date part is written, as yyyyMMdd.
                 data = infDeclaracao.Rps.DataEmissao.ToString("yyyyMMdd");
 
-                tcValoresDeclaracaoServico XCALC = infDeclaracao.Servico.Valores;
-                decimal XValorRps = XCALC.ValorServicos - XCALC.DescontoIncondicionado;
+                tcValoresDeclaracaoServico valores = infDeclaracao.Servico.Valores;
+                decimal XValorRps = valores.ValorServicos - valores.DescontoIncondicionado;
                 valorRps = valor(XValorRps, "valor");
                 if (infDeclaracao.Servico.IssRetido == 1)
                 {
-                    valorIss = valor (XCALC.ValorIss, "valor");
+                    valorIss = valor (valores.ValorIss, "valor");
 
                 }
                 else
@@ -258,22 +258,22 @@ namespace plugins
                 valorIrrf = "000";
                 valorInss = "000";
 
-                if (XCALC.ValorPis > 0)
-                    valorPis = valor(XCALC.ValorPis, "valor");
-                if (XCALC.ValorCofins > 0)
-                    valorCofins = valor(XCALC.ValorCofins, "valor");
-                if (XCALC.ValorCsll > 0)
-                    valorCsll = valor(XCALC.ValorCsll, "valor");
-                if (XCALC.ValorIr > 0)
-                    valorIrrf = valor(XCALC.ValorIr, "valor");
-                if (XCALC.ValorInss > 0)
-                    valorInss = valor(XCALC.ValorInss, "valor");
+                if (valores.ValorPis > 0)
+                    valorPis = valor(valores.ValorPis, "valor");
+                if (valores.ValorCofins > 0)
+                    valorCofins = valor(valores.ValorCofins, "valor");
+                if (valores.ValorCsll > 0)
+                    valorCsll = valor(valores.ValorCsll, "valor");
+                if (valores.ValorIr > 0)
+                    valorIrrf = valor(valores.ValorIr, "valor");
+                if (valores.ValorInss > 0)
+                    valorInss = valor(valores.ValorInss, "valor");
 
                 aliquotaISS = "0000";
                 // An ISS rate is sent only for service elsewhere (types 3 and 4). Local types keep
                 // "0000".
                 if ((tipoTributacao.Equals("3")) || (tipoTributacao.Equals("4")))             
-                    aliquotaISS = valor(XCALC.Aliquota, "aliquota");
+                    aliquotaISS = valor(valores.Aliquota, "aliquota");
 
                 // If there is no item code, the service code is left blank.
                 codigoServico = "";
@@ -286,7 +286,7 @@ namespace plugins
                 // "0000".
                 if (infDeclaracao.OptanteSimplesNacional == 1 )
                 {
-                    varcodigoTributacaoMunicipio = valor(XCALC.Aliquota, "aliquota");
+                    varcodigoTributacaoMunicipio = valor(valores.Aliquota, "aliquota");
                 }
 
                 observacao = envio.ComplementoRps[i].Observacao;
@@ -329,7 +329,7 @@ namespace plugins
                         + num(valorIss, 15) + num(valorIrrf, 15) + num(valorPis, 15)
                         + num(valorCofins, 15) + num(valorCsll, 15) + num(valorInss, 15) + alfa(dadosTomador.cnpjcpf, 14) + alfa(iss, 8)
                         + alfa(observacao, 255) + varvalorDeducao + sit + varobraConstrucaoCodigo + num(varcodigoTributacaoMunicipio, 4)
-                        + varvarvalorReducao + alvara + valorParcial
+                        + varvalorReducao + alvara + valorParcial
                         );
 
                 Registro3(txt, envio, numRps);
